@@ -1,10 +1,11 @@
 using BoneLib;
-using BoneLib.Notifications;
 using MelonLoader;
 using Il2CppSLZ.Marrow;
 using System;
 using System.Linq;
 using UnityEngine;
+
+[assembly: MelonInfo(typeof(BoneWinter.BoneWinterMod), "WinterLab", "1.0.0", "BoneWinter")]
 
 namespace BoneWinter;
 
@@ -178,4 +179,15 @@ public sealed class BoneWinterMod : MelonMod
         frozenWater?.Disconnect();
         look?.Dispose();
     }
+}
+
+/// <summary>Which parts a settings change touches; All is the four together.</summary>
+[Flags]
+internal enum WinterChange
+{
+    Coverage = 1,
+    Weather = 2,
+    Ice = 4,
+    Steps = 8,
+    All = Coverage | Weather | Ice | Steps
 }

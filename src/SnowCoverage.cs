@@ -498,6 +498,31 @@ sealed class SnowCoverage(MelonLoader.MelonLogger.Instance log)
         return vertex.Depth * scale;
     }
 
+    // Each drop edge from side on cuts the face along the line EdgeWidth inside it, so that every
+    // emitted piece lies wholly in or beyond each taper band and its corner depths interpolate the
+    // taper exactly: zero on the edge, linear across the band, full beyond it.
+    void EmitTapered(Dictionary<Vector3Int, SnowChunk> chunks, Span<TaperVertex> triangle, Vector3 normal, int side)
+    {
+        if (side == taper.Count)
+        {
+            EmitTop(chunks, triangle[0].Point, triangle[1].Point, triangle[2].Point, normal, TaperDepth(triangle[0]), TaperDepth(triangle[1]), TaperDepth(triangle[2]));
+            return;
+        }
+        // A corner is inside the band when its offset from the cut line is negative.
+        Span<float> offset = stackalloc float[3]; int inside = 0;
+        for (int i = 0; i < 3; i++) if ((offset[i] = taper[side].Distance(triangle[i].Point) - EdgeWidth) < 0) inside++;
+        if (inside is 0 or 3) { EmitTapered(chunks, triangle, normal, side + 1); return; }
+        // The corner alone on its side of the line is rotated into a, keeping the winding; the
+        // line meets ab and ac, leaving a corner triangle and a quad of two triangles.
+        int lone = 0; for (int i = 1; i < 3; i++) if ((offset[i] < 0) == (inside == 1)) lone = i;
+        TaperVertex a = triangle[lone], b = triangle[(lone + 1) % 3], c = triangle[(lone + 2) % 3];
+        float tb = offset[lone] / (offset[lone] - offset[(lone + 1) % 3]), tc = offset[lone] / (offset[lone] - offset[(lone + 2) % 3]);
+        TaperVertex ab = new(a.Point + (b.Point - a.Point) * tb, a.Depth + (b.Depth - a.Depth) * tb), ac = new(a.Point + (c.Point - a.Point) * tc, a.Depth + (c.Depth - a.Depth) * tc);
+        Span<TaperVertex> pieces = stackalloc TaperVertex[9];
+        pieces[0] = a; pieces[1] = ab; pieces[2] = ac; pieces[3] = ab; pieces[4] = b; pieces[5] = c; pieces[6] = ab; pieces[7] = c; pieces[8] = ac;
+        for (int i = 0; i < 9; i += 3) EmitTapered(chunks, pieces.Slice(i, 3), normal, side + 1);
+    }
+
     void EmitTop(Dictionary<Vector3Int, SnowChunk> chunks, Vector3 a, Vector3 b, Vector3 c, Vector3 normal,
         float firstDepth, float secondDepth, float thirdDepth)
     {

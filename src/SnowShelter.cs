@@ -280,3 +280,6 @@ internal sealed class SnowShelter(float clearance, float reach, float feather)
 
 /// <summary>Whether a sampled point is covered, and the snow depth factor near shelter edges.</summary>
 internal readonly record struct Exposure(bool Covered, float Depth);
+
+/// <summary>Ordered by how much cover is found, so the larger value wins; Covered ends a search.</summary>
+internal enum ShelterRegion { Open, Boundary, Covered }

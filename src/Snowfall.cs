@@ -234,3 +234,6 @@ internal sealed class Snowfall
         emitDebt = 0f;
     }
 }
+
+/// <summary>The menu cycles these by their values 0 to 3.</summary>
+internal enum SnowfallIntensity { Light, Normal, Heavy, Blizzard }

@@ -11,8 +11,6 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.Rendering;
 
-using Object = UnityEngine.Object;
-
 namespace BoneWinter
 {
     /// <summary>
