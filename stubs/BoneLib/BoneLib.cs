@@ -88,6 +88,8 @@ namespace BoneLib.BoneMenu
     {
         readonly List<Element> elements = [];
         public static Page Root { get; } = new("Root");
+        /// <summary>The pages and controls here, as a player sees them.</summary>
+        public IReadOnlyList<Element> Elements => elements;
 
         public Page CreatePage(string name, Color color, int maxElements = 0, bool createLink = true) => Add(new Page(name));
         public FunctionElement CreateFunction(string name, Color color, Action callback) => Add(new FunctionElement(name, callback));

@@ -13,11 +13,9 @@ public sealed class MenuTests : Host
 {
     static string Saved => Path.Combine(MelonPreferences.Folder, "MelonPreferences.cfg");
 
-    static Page Pg(params string[] path) => path.Aggregate(Page.Root.Find<Page>("WinterLab"), (p, n) => p.Find<Page>(n));
+    static Page MenuPage(params string[] path) => path.Aggregate(Page.Root.Find<Page>("WinterLab"), (p, n) => p.Find<Page>(n));
 
-    static List<Element> Items(Page p) => (List<Element>)typeof(Page).GetField("elements", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(p);
-
-    static IEnumerable<Element> Controls(Page p) => Items(p).SelectMany(e => e is Page s ? Controls(s) : [e]);
+    static IEnumerable<Element> Controls(Page p) => p.Elements.SelectMany(e => e is Page s ? Controls(s) : [e]);
 
     static object Value(Element e) => e switch { BoolElement b => b.Value, FloatElement f => f.Value, _ => e.ElementName };
 
@@ -31,7 +29,7 @@ public sealed class MenuTests : Host
         return true;
     }
 
-    static FloatElement Wind => Pg("Snowfall").Find<FloatElement>("Wind strength");
+    static FloatElement Wind => MenuPage("Snowfall").Find<FloatElement>("Wind strength");
 
     /// <summary>The materials on the snow overlay, the ice sheets and the snowfall.</summary>
     static Material[] Looks() => Object.FindObjectsOfType<Renderer>()
@@ -67,12 +65,12 @@ public sealed class MenuTests : Host
         Assert.Contains("Initialized. Waiting for a playable level.", Log);
         Level(() => { });
         Material flakes = Object.FindObjectsOfType<ParticleSystemRenderer>().Single().sharedMaterial;
-        Pg("Snowfall", "Density and visibility").Find<FloatElement>("Snowflake opacity").Step(false);
+        MenuPage("Snowfall", "Density and visibility").Find<FloatElement>("Snowflake opacity").Step(false);
         Assert.Equal(.9f, flakes.GetFloat("_Opacity"), .001f);
         Frames(30);
         MelonHost.Quit();
         Start();
-        Assert.Equal(.9f, Pg("Snowfall", "Density and visibility").Find<FloatElement>("Snowflake opacity").Value, .001f);
+        Assert.Equal(.9f, MenuPage("Snowfall", "Density and visibility").Find<FloatElement>("Snowflake opacity").Value, .001f);
     }
 
     [Fact]
@@ -80,7 +78,7 @@ public sealed class MenuTests : Host
     {
         Start();
         Level(() => { });
-        FunctionElement button = Pg("Snowfall").Find<FunctionElement>("Snowfall intensity (Normal)");
+        FunctionElement button = MenuPage("Snowfall").Find<FunctionElement>("Snowfall intensity (Normal)");
         foreach (string name in new[] { "Heavy", "Blizzard", "Light", "Normal" })
         {
             button.Press();
@@ -94,11 +92,11 @@ public sealed class MenuTests : Host
     {
         Start();
         Level(() => { });
-        Element[] controls = Controls(Pg()).ToArray();
+        Element[] controls = Controls(MenuPage()).ToArray();
         object[] defaults = controls.Select(Value).ToArray();
         Assert.Equal(33, controls.Count(Change)); // Enable WinterLab is last, so it ends off
         int configured = Count("Snowfall configured");
-        Pg().Find<FunctionElement>("Reset settings to defaults").Press();
+        MenuPage().Find<FunctionElement>("Reset settings to defaults").Press();
         Assert.Equal(defaults, controls.Select(Value));
         Assert.Equal(configured + 1, Count("Snowfall configured"));
         Frames(60);
@@ -135,7 +133,7 @@ public sealed class MenuTests : Host
         void Walk(Page page, string path)
         {
             seen.Add(path);
-            foreach (Element e in Items(page))
+            foreach (Element e in page.Elements)
             {
                 if (e is Page sub) { Walk(sub, path + "/" + sub.ElementName); continue; }
                 object[] was = Values();
@@ -179,11 +177,11 @@ public sealed class MenuTests : Host
         Directory.CreateDirectory(MelonPreferences.Folder);
         File.WriteAllText(Saved, "[BoneWinter]\nSnowThicknessMeters = 9\nWindStrength = NaN\nSnowflakeSize = -Infinity\nSnowfallIntensity = 7\nFrozenWater = False\n");
         Start();
-        Assert.Equal(.15f, Pg("Snow coverage").Find<FloatElement>("Snow thickness (m)").Value);
+        Assert.Equal(.15f, MenuPage("Snow coverage").Find<FloatElement>("Snow thickness (m)").Value);
         Assert.Equal(.35f, Wind.Value);
-        Assert.Equal(1, Pg("Snowfall").Find<FloatElement>("Snowflake size").Value);
-        Assert.NotNull(Pg("Snowfall").Find<FunctionElement>("Snowfall intensity (Normal)"));
-        Assert.False(Pg("Frozen water").Find<BoolElement>("Enable frozen water").Value);
+        Assert.Equal(1, MenuPage("Snowfall").Find<FloatElement>("Snowflake size").Value);
+        Assert.NotNull(MenuPage("Snowfall").Find<FunctionElement>("Snowfall intensity (Normal)"));
+        Assert.False(MenuPage("Frozen water").Find<BoolElement>("Enable frozen water").Value);
     }
 
     [Fact]
@@ -226,7 +224,7 @@ public sealed class MenuTests : Host
     {
         Winter();
         Material[] looks = Looks();
-        BoolElement enable = Pg().Find<BoolElement>("Enable WinterLab");
+        BoolElement enable = MenuPage().Find<BoolElement>("Enable WinterLab");
         enable.Flip();
         Frames(60);
         Assert.Empty(Looks());
