@@ -124,8 +124,10 @@ internal sealed class CollisionSnowSurface
     internal IEnumerable<Triangle> Reconstruct(Collider collider, float minUp, Vector3? focus,
                                                bool colliderOnly = false)
     {
-        Bounds bounds = collider.bounds;
-        List<Bounds> sources = colliderOnly ? new() { bounds } : OverlappingRegions(bounds);
+        Bounds bounds = collider.bounds, padded = bounds;
+        // The collider's own box is padded as a missing mesh's is, so hits on its top stay inside it.
+        padded.Expand(new Vector3(HorizontalPadding, VerticalPadding, HorizontalPadding) * 2);
+        List<Bounds> sources = colliderOnly ? new() { padded } : OverlappingRegions(bounds);
         if (sources.Count == 0) yield break;
         Bounds regionBounds = sources[0];
         for (int i = 1; i < sources.Count; i++) regionBounds.Encapsulate(sources[i]);

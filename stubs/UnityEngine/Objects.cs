@@ -229,9 +229,12 @@ namespace UnityEngine.SceneManagement
         public bool IsValid() => handle != 0;
     }
 
+    public enum LoadSceneMode { Single, Additive }
+
     /// <summary>
     /// One level scene at a time, which new objects join, beside the DontDestroyOnLoad scene. The
-    /// host loads a level scene by name; loading another or unloading it destroys its objects.
+    /// host loads a level scene by name; loading another or unloading it destroys its objects. An
+    /// additive load only opens a scene beside it and raises sceneLoaded.
     /// </summary>
     public static class SceneManager
     {
@@ -251,6 +254,12 @@ namespace UnityEngine.SceneManagement
             UnloadScene(active);
             active = Open(name);
             sceneLoaded?.Invoke(active);
+        }
+
+        public static void LoadScene(string name, LoadSceneMode mode)
+        {
+            if (mode == LoadSceneMode.Single) LoadScene(name);
+            else sceneLoaded?.Invoke(Open(name));
         }
 
         public static void UnloadScene(Scene scene)
