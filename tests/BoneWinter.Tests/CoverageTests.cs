@@ -17,10 +17,10 @@ public sealed class CoverageTests : Host
     readonly SnowCoverage snow = new(new MelonLogger.Instance("t"));
     static CoverageOptions Defaults => new WinterSettings().GetCoverageOptions();
 
-    void Build(CoverageOptions options, Vector3? player = null)
+    void Build(CoverageOptions options)
     {
         int before = Count(Done);
-        snow.Generate(new Material(new Shader()), options, player);
+        snow.Generate(new Material(new Shader()), options, null);
         for (int i = 0; i < 100000 && Count(Done) == before; i++) snow.Update();
         Assert.Equal(before + 1, Count(Done));
     }
@@ -233,9 +233,12 @@ public sealed class CoverageTests : Host
         Level(() => { Cube("Ground", new(0, -.5f, 0), new(20, 1, 20)); Rig(Vector3.zero); });
         FramesUntil(Done);
         Page page = Page.Root.Find<Page>("WinterLab").Find<Page>("Snow coverage");
+        Mesh[] old = Overlays().Select(o => o.Mesh).ToArray();
         page.Find<FunctionElement>("Regenerate snow").Press();
-        // At once, well inside the 0.75 s (45 frames) a settings change waits.
-        FramesUntil(Done, 2, 30);
+        // The next frame starts the rebuild, which clears the old snow; a settings change would wait 0.75 s.
+        Frames(1);
+        Assert.All(old, m => Assert.False(m));
+        FramesUntil(Done, 2);
 
         page.Find<FunctionElement>("Clear all snow").Press();
         Assert.Empty(Overlays());
@@ -245,7 +248,7 @@ public sealed class CoverageTests : Host
         Assert.Equal(2, Count(Done));
 
         page.Find<FunctionElement>("Regenerate snow").Press();
-        FramesUntil(Done, 3, 30);
+        FramesUntil(Done, 3);
         SceneManager.LoadScene("Part", LoadSceneMode.Additive);
         Frames(70); // 1.17 s
         Assert.Equal(3, Count(Done));
