@@ -31,7 +31,11 @@ namespace UnityEngine
         public virtual bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
     }
 
-    public sealed class TerrainCollider : Collider { }
+    public sealed class TerrainCollider : Collider
+    {
+        /// <summary>The box of the Terrain beside it.</summary>
+        public override Bounds bounds => GetComponent<Terrain>() is { terrainData: TerrainData data } terrain ? new(terrain.GetPosition() + data.size * .5f, data.size) : base.bounds;
+    }
 
     public sealed class BoxCollider : Collider
     {
