@@ -16,10 +16,8 @@ namespace BoneLib
         public static GameObject GetObjectInHand(Hand hand) => hand ? hand.attachedObject : null;
     }
 
-    public readonly struct LevelInfo(string title)
-    {
-        public string title => title;
-    }
+    /// <summary>The level that loads; the mod only passes it on.</summary>
+    public readonly struct LevelInfo { }
 
     public static class Hooking
     {
@@ -36,7 +34,7 @@ namespace BoneLib
         public static void LoadLevel(string title, Action build = null)
         {
             UnloadLevel();
-            LevelInfo info = new(title);
+            LevelInfo info = new();
             OnLevelLoading?.Invoke(info);
             SceneManager.LoadScene(title);
             build?.Invoke();

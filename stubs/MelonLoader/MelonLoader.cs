@@ -8,12 +8,12 @@ using UnityEngine.SceneManagement;
 namespace MelonLoader;
 
 [AttributeUsage(AttributeTargets.Assembly)]
-public sealed class MelonInfoAttribute(Type type, string name, string version, string author) : Attribute
+public sealed class MelonInfoAttribute : Attribute
 {
-    public Type SystemType => type;
-    public string Name => name;
-    public string Version => version;
-    public string Author => author;
+    /// <summary>The loader reads the mod's type and name; the version and author are for people.</summary>
+    public MelonInfoAttribute(Type type, string name, string version, string author) { SystemType = type; Name = name; }
+    public Type SystemType { get; }
+    public string Name { get; }
 }
 
 public abstract class MelonMod

@@ -178,8 +178,7 @@ namespace UnityEngine
 
     public sealed class LOD
     {
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; }
-        public float screenRelativeTransitionHeight { get; set; }
+        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) => this.renderers = renderers;
         public Il2CppReferenceArray<Renderer> renderers { get; set; }
     }
 

@@ -10,7 +10,7 @@ namespace BoneWinter.Tests;
 
 public sealed class IceTests : Host
 {
-    static LiquidVolume Pond(string name, float x, float density = 1000)
+    internal static LiquidVolume Pond(string name, float x, float density = 1000)
     {
         GameObject pond = new(name);
         pond.transform.position = new(x, 1, 0);

@@ -44,14 +44,7 @@ public sealed class MenuTests : Host
         {
             Cube("Ground", new(0, -.5f, 0), new(20, 1, 20));
             Rig(new(0, 0, 0));
-            GameObject pond = new("Pond");
-            pond.transform.position = new(-5, .25f, -5);
-            BoxCollider trigger = pond.AddComponent<BoxCollider>();
-            trigger.size = new(4, .5f, 4);
-            trigger.isTrigger = true;
-            LiquidVolume water = pond.AddComponent<LiquidVolume>();
-            water.Density = 1000;
-            water.size.Set(new(4, .5f, 4));
+            IceTests.Pond("Pond", -5);
         });
         FramesUntil("Snow coverage generated");
         FramesUntil("Froze 1");

@@ -19,9 +19,9 @@ public sealed class StepsTests : Host
         for (int i = 0; i < frames; i++) { rig.position += new Vector3(x / frames, 0, 0); MelonHost.RunFrame(); }
     }
 
-    Transform Ground(Action? more = null)
+    Transform Ground(Action more = null)
     {
-        Transform rig = null!;
+        Transform rig = null;
         Level(() => { ground = Cube("Ground", new(0, -.5f, 0), new(20, 1, 20)); rig = Rig(Vector3.zero); more?.Invoke(); });
         return rig;
     }
