@@ -35,7 +35,8 @@ public sealed class CoverageTests : Host
     // How many of nine points 1.5 m apart around (x, 0) have ground snow (below y = 1) over them.
     static int Under(float x) => Enumerable.Range(0, 9).Count(i => Over(x + i % 3 * 1.5f - 1.5f, i / 3 * 1.5f - 1.5f));
 
-    static string[] Sorted(Vector3[] v) => v.Select(p => p.ToString()).Order().ToArray();
+    // Rounded to the millimetre, as the batch root's 1 m shift may round the last bits.
+    static (float, float, float)[] Sorted(Vector3[] v) => v.Select(p => (MathF.Round(p.x, 3), MathF.Round(p.y, 3), MathF.Round(p.z, 3))).Order().ToArray();
 
     static GameObject Below<T>(GameObject o) where T : Component, new()
     {
@@ -130,7 +131,7 @@ public sealed class CoverageTests : Host
         GameObject ground = null!;
         Level(() => ground = Cube("Ground", new(0, -.5f, 0), new(6, 1, 6)));
         Build(Defaults);
-        string[] plain = Sorted(OverlayVertices());
+        var plain = Sorted(OverlayVertices());
 
         Mesh mesh = ground.GetComponent<MeshFilter>().sharedMesh;
         mesh.UploadMeshData(true);
