@@ -100,7 +100,8 @@ public sealed class BoneWinterMod : MelonMod
             }
             else frozenWater.Clear();
         }
-        if (change.HasFlag(WinterChange.Steps) && !settings.Compression.Value) coverage.ClearImpressions();
+        // The contact positions go with the prints, so resting objects press again when compression returns.
+        if (change.HasFlag(WinterChange.Steps) && !settings.Compression.Value) { coverage.ClearImpressions(); contacts.Reset(); }
         if (!settings.Enabled.Value) look.Clear();
     }
 

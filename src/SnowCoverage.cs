@@ -263,7 +263,8 @@ sealed class SnowCoverage(MelonLoader.MelonLogger.Instance log)
 
     static void AddMissingBounds(CollisionSnowSurface fallback, MeshRenderer renderer, StaticBatch? batch)
     {
-        if (batch is null) { fallback.AddMissing(renderer.bounds); return; }
+        // As for a batch member, only a renderer with a material that is not liquid or effect sends its bounds.
+        if (batch is null) { var materials = renderer.sharedMaterials; if (Enumerable.Range(0, Math.Max(1, materials?.Length ?? 0)).Any(i => !IsLiquidOrEffect(materials, i))) fallback.AddMissing(renderer.bounds); return; }
         batch.AddMissingBounds(fallback);
     }
 

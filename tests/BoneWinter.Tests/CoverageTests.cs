@@ -79,7 +79,7 @@ public sealed class CoverageTests : Host
         GameObject[] c = null!;
         Level(() =>
         {
-            c = Enumerable.Range(0, 14).Select(i => Cube("C" + i, new(i * 3, 0, 0), Vector3.one)).ToArray();
+            c = Enumerable.Range(0, 15).Select(i => Cube("C" + i, new(i * 3, 0, 0), Vector3.one)).ToArray();
             Below<Rigidbody>(c[1]); Below<RigManager>(c[2]); Below<Animator>(c[3]); Below<MarrowEntity>(c[4]); Below<Poolee>(c[5]);
             Below<Animator>(c[6]).isStatic = true;
             Below<Rigidbody>(c[7]).isStatic = true;
@@ -90,9 +90,13 @@ public sealed class CoverageTests : Host
             new GameObject("LOD").AddComponent<LODGroup>().SetLODs([new(.5f, [c[11].GetComponent<MeshRenderer>()]),
                 new(.1f, [c[11].GetComponent<MeshRenderer>(), c[12].GetComponent<MeshRenderer>()])]);
             c[13].GetComponent<MeshRenderer>().sharedMaterial = new(new Shader { name = "Lab/Liquid surface" });
+            // c[14] is liquid too, with a mesh that cannot be read: its box sends no collider to the fallback.
+            c[14].GetComponent<MeshRenderer>().sharedMaterial = new(new Shader { name = "Lab/Water surface" });
+            c[14].GetComponent<MeshFilter>().sharedMesh.UploadMeshData(true);
         });
+        SystemInfo.supportsAsyncGPUReadback = false;
         Build(Defaults);
-        int[] snowed = Enumerable.Range(0, 14).Where(i => Snowed(c[i])).ToArray();
+        int[] snowed = Enumerable.Range(0, 15).Where(i => Snowed(c[i])).ToArray();
         Object.Destroy(c[9]);
         Assert.Equal([0, 6, 11], snowed);
     }

@@ -90,9 +90,16 @@ public sealed class StepsTests : Host
         FramesUntil("Snow coverage generated");
         Walk(rig, 2, 120);
         Assert.True(Pressed(1, 0, 1) && Pressed(3, 2, .3f));
-        Page.Root.Find<Page>("WinterLab").Find<Page>("Snow coverage").Find<Page>("Snow compression").Find<BoolElement>("Compress snow on contact").Flip();
+        BoolElement compress = Page.Root.Find<Page>("WinterLab").Find<Page>("Snow coverage").Find<Page>("Snow compression").Find<BoolElement>("Compress snow on contact");
+        compress.Flip();
         Frames(10);
         Assert.DoesNotContain(Snow(), v => v.R < 255);
+        // Back on, the crate that has not moved presses its print again.
+        compress.Flip();
+        Frames(30);
+        Assert.True(Pressed(3, 2, .3f));
+        compress.Flip();
+        Frames(10);
         crate.transform.position += new Vector3(.5f, 0, 0);
         Walk(rig, 2, 120);
         Assert.DoesNotContain(Snow(), v => v.R < 255);
