@@ -169,9 +169,9 @@ internal sealed class CollisionSnowSurface
                 {
                     // Each grid square is split into two triangles along the diagonal from
                     // previous[column] to current[column - 1].
-                    Triangle doubled = MakeTriangle(previous[column - 1], current[column - 1],
-                                                    previous[column], sources);
-                    if (doubled.Valid) yield return doubled;
+                    Triangle first = MakeTriangle(previous[column - 1], current[column - 1],
+                                                 previous[column], sources);
+                    if (first.Valid) yield return first;
                     Triangle second = MakeTriangle(previous[column], current[column - 1],
                                                    current[column], sources);
                     if (second.Valid) yield return second;

@@ -73,8 +73,8 @@ internal sealed class SnowContacts
         // Starting 2.5 cm above the bottom with a 0.14 reach finds support up to 11.5 cm below it.
         Vector3 start = bottom + Vector3.up * .025f;
         float best = float.PositiveInfinity;
-        int sourceCount = Physics.RaycastNonAlloc(start, Vector3.down, hits, .14f, ~0, QueryTriggerInteraction.Ignore);
-        for (int i = 0; i < sourceCount; i++)
+        int hitCount = Physics.RaycastNonAlloc(start, Vector3.down, hits, .14f, ~0, QueryTriggerInteraction.Ignore);
+        for (int i = 0; i < hitCount; i++)
         {
             RaycastHit hit = hits[i];
             Collider c = hit.collider;

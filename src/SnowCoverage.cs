@@ -3,7 +3,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Interaction;
 using Il2CppSLZ.Marrow.Pool;
-using B = BoneLib.Player;
+using Player = BoneLib.Player;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 namespace BoneWinter;
@@ -61,7 +61,7 @@ sealed class SnowCoverage(MelonLoader.MelonLogger.Instance log)
         }
         Dictionary<BatchKey, StaticBatch> batches = [];
         List<(MeshFilter, MeshRenderer, StaticBatch? Batch, float Distance)> candidates = [];
-        GameObject? heldLeft = B.GetObjectInHand(B.LeftHand), heldRight = B.GetObjectInHand(B.RightHand);
+        GameObject? heldLeft = Player.GetObjectInHand(Player.LeftHand), heldRight = Player.GetObjectInHand(Player.RightHand);
         foreach (MeshFilter filter in Object.FindObjectsOfType<MeshFilter>(true))
         {
             if (!filter) { if (OutOfTime) yield return null; continue; } MeshRenderer renderer = filter.GetComponent<MeshRenderer>(); if (!renderer) { if (OutOfTime) yield return null; continue; }

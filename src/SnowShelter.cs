@@ -70,11 +70,11 @@ internal sealed class SnowShelter(float clearance, float reach, float feather)
 
     internal ShelterRegion Classify(Vector3 a, Vector3 b, Vector3 c, int skip)
     {
-        Area tb = TriangleBounds(a, b, c);
+        Area bounds = TriangleBounds(a, b, c);
         // Looks feather units sideways and from clearance to reach above the triangle's own height
         // range.
-        var query = new Area(tb.MinX - feather, tb.MaxX + feather,
-            tb.MinY + clearance, tb.MaxY + reach, tb.MinZ - feather, tb.MaxZ + feather);
+        var query = new Area(bounds.MinX - feather, bounds.MaxX + feather,
+            bounds.MinY + clearance, bounds.MaxY + reach, bounds.MinZ - feather, bounds.MaxZ + feather);
         var region = ClassifyList(large, query, [a, b, c], skip);
         if (region == ShelterRegion.Covered) return region;
         (int minX, int maxX, int minZ, int maxZ) = CellRange(query);
@@ -83,10 +83,10 @@ internal sealed class SnowShelter(float clearance, float reach, float feather)
         // is cheaper. An item stored in several cells may then be tested more than once.
         if (queriedCells > cells.Count * 2L && queriedCells > MaxCellsPerItem)
         {
-            foreach (var ((gridX, gridZ), indexes) in cells)
+            foreach (var ((gridX, gridZ), obstructions) in cells)
                 if (gridX >= minX && gridX <= maxX && gridZ >= minZ && gridZ <= maxZ)
                 {
-                    region = Max(region, ClassifyList(indexes, query, [a, b, c], skip));
+                    region = Max(region, ClassifyList(obstructions, query, [a, b, c], skip));
                     if (region == ShelterRegion.Covered) break;
                 }
             return region;
@@ -94,8 +94,8 @@ internal sealed class SnowShelter(float clearance, float reach, float feather)
         for (int x = minX; x <= maxX; x++)
             for (int z = minZ; z <= maxZ; z++)
             {
-                if (cells.TryGetValue((x, z), out var indexes))
-                    region = Max(region, ClassifyList(indexes, query, [a, b, c], skip));
+                if (cells.TryGetValue((x, z), out var obstructions))
+                    region = Max(region, ClassifyList(obstructions, query, [a, b, c], skip));
                 if (region == ShelterRegion.Covered) return region;
             }
         return region;

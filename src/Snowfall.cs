@@ -44,9 +44,9 @@ internal sealed class Snowfall
             bool blockIndoors = settings.BlockIndoors.Value;
             // An existing system is flushed only when the indoor rule changes, so no flakes
             // spawned under the old rule linger.
-            bool replacingParticles = particles;
-            if (!replacingParticles) Create(material);
-            if (replacingParticles && blockIndoors != this.blockIndoors) particles.Clear(false);
+            bool hasParticles = particles;
+            if (!hasParticles) Create(material);
+            if (hasParticles && blockIndoors != this.blockIndoors) particles.Clear(false);
             this.blockIndoors = blockIndoors;
 
             flakeSize = settings.FlakeSize.Value;
@@ -168,11 +168,11 @@ internal sealed class Snowfall
         float angle = Range(0f, Mathf.PI * 2f);
         // The square root spreads flakes evenly over the disc's area instead of bunching them at
         // its center.
-        float square = Mathf.Sqrt(Range(0f, 1f));
-        Vector2 offset = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * (square * radius);
+        float radiusFraction = Mathf.Sqrt(Range(0f, 1f));
+        Vector2 offset = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * (radiusFraction * radius);
         // Without this thinning, circularly distributed horizontal points produce a visible cookie-
         // cutter frame.
-        if (square > 0.82f && Range(0f, 1f) < 0.55f) return;
+        if (radiusFraction > 0.82f && Range(0f, 1f) < 0.55f) return;
         Vector3 position = anchor + new Vector3(
             offset.x, Range(spawnHeight * 0.39f, spawnHeight), offset.y);
         // The ray runs from 80 units above down to the spawn point; a hit skips the flake without
