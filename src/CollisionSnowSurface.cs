@@ -28,7 +28,7 @@ internal sealed class CollisionSnowSurface
     internal void AddMissing(Bounds bounds)
     {
         // Expand grows the full size, so this pads .12 on each horizontal side and .18 vertically.
-        bounds.Expand(new Vector3(.24f, .36f, .24f));
+        bounds.Expand(new Vector3(HorizontalPadding, VerticalPadding, HorizontalPadding) * 2);
         (int minX, int maxX, int minZ, int maxZ) = Cells(bounds);
         // Shapes spanning many cells are kept in a separate list.
         if ((long)(maxX - minX + 1) * (maxZ - minZ + 1) > 64)

@@ -5,7 +5,6 @@ using Il2CppSLZ.Marrow.Interaction;
 using Il2CppSLZ.Marrow.Pool;
 using Player = BoneLib.Player;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 namespace BoneWinter;
 sealed class SnowCoverage(MelonLoader.MelonLogger.Instance log)
 {
@@ -219,7 +218,7 @@ sealed class SnowCoverage(MelonLoader.MelonLogger.Instance log)
             // Colliders are sorted by distance only when they feed the fallback and a focus
             // exists. That way the MaxCollisionTriangles budget is spent near the player first.
             IEnumerable<Collider> orderedColliders = !colliderOnly && !collisionFallback.HasMissingMeshes || collisionFocus is null
-                ? colliders : colliders.OrderBy(c => (bool)c ? c.bounds.SqrDistance(origin) : float.PositiveInfinity);
+                ? colliders : colliders.OrderBy(c => c ? c.bounds.SqrDistance(origin) : float.PositiveInfinity);
             foreach (Collider collider in orderedColliders)
             {
                 if (collider && collider.enabled && !collider.isTrigger && !collider.attachedRigidbody && collider.gameObject.name != "BoneWinter ice sheet" && IsEnvironment(collider, heldLeft, heldRight))
@@ -444,7 +443,7 @@ sealed class SnowCoverage(MelonLoader.MelonLogger.Instance log)
         }
         // With feathering, the snow fades to zero depth at the lip. Without it, the lip keeps full
         // depth and ends as a hard edge.
-        SnowSample lip = open with { Depth = options.Feather > 0 ? 0 : 1 }; return lip;
+        return open with { Depth = options.Feather > 0 ? 0 : 1 };
     }
 
     static SnowSample Sample(SnowShelter shelter, Vector3 point, Vector2 slope)

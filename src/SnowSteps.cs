@@ -1,7 +1,5 @@
 using Il2CppSLZ.Marrow;
 
-using MelonLoader;
-
 using UnityEngine;
 
 namespace BoneWinter

@@ -1,12 +1,9 @@
-using BoneLib;
-
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 using MelonLoader;
 
 using System;
 using System.IO;
-using System.Reflection;
 
 using UnityEngine;
 using UnityEngine.Rendering;
