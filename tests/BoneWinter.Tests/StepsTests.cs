@@ -205,12 +205,12 @@ public sealed class StepsTests : Host
         Assert.True(patch.Stamp(new(-.1f, -.13f, .5f), Vector3.right, .02f, .05f, .158f, .092f));
     }
 
-    static (SnowImpressionPatch, MeshFilter) Patch(params Vector3[] v)
+    static (SnowImpressionPatch, MeshFilter) Patch(params Vector3[] vertices)
     {
-        var n = new Vector3[v.Length];
-        for (int i = 0; i < v.Length; i += 3) n[i] = n[i + 1] = n[i + 2] = Vector3.Cross(v[i + 1] - v[i], v[i + 2] - v[i]).normalized;
-        var c = v.Select(_ => new Color32(255, 255, 255, 255)).ToArray();
+        var normals = new Vector3[vertices.Length];
+        for (int i = 0; i < vertices.Length; i += 3) normals[i] = normals[i + 1] = normals[i + 2] = Vector3.Cross(vertices[i + 1] - vertices[i], vertices[i + 2] - vertices[i]).normalized;
+        var colors = vertices.Select(_ => new Color32(255, 255, 255, 255)).ToArray();
         var filter = new GameObject("Patch").AddComponent<MeshFilter>();
-        return (new(filter, filter.sharedMesh = SnowImpressionPatch.MakeMesh(v, n, c), Vector3.zero, v, n, c), filter);
+        return (new(filter, filter.sharedMesh = SnowImpressionPatch.MakeMesh(vertices, normals, colors), Vector3.zero, vertices, normals, colors), filter);
     }
 }
